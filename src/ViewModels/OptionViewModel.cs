@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using ConverterDataModel;
 using System.Windows.Input;
 using ViDi2.UI;
 using OnevisionConverter.Services;

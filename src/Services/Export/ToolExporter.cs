@@ -1,6 +1,8 @@
 using OnevisionConverter.Services.ExportModels;
+using OneVisionConverter.Services;
 using ViDi2;
 using ViDi2.Training;
+using Size = ViDi2.Size;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -9,6 +11,45 @@ namespace OnevisionConverter.Services.Export
     internal sealed class ToolExporter
     {
         readonly ViewExporter _viewExporter = new ViewExporter();
+
+        /// <summary>
+        /// Exports one tool: its ROI, its views and one class per distinct name that the views
+        /// carry, in first-seen order, since labeling creates a category for each and looks labels
+        /// up by those names.
+        /// </summary>
+        public ToolData ExportTool(ITool tool, List<SampleImageData> sampleImages, bool hasSeparatedView)
+        {
+            var blueTool = tool as IBlueTool;
+            var td = new ToolData
+            {
+                UUID = tool.Uuid.ToString(),
+                Name = NameSanitizer.Sanitize(tool.Name, NameType.ToolName),
+                ToolType = tool.Type,
+                Tool = tool,
+                HasSeparatedView = hasSeparatedView,
+                Oriented = blueTool?.Oriented ?? false,
+                Scaled = blueTool?.Scaled ?? false
+            };
+            BuildRoi(tool, sampleImages, td);
+            td.Views = _viewExporter.ExportViews(tool, hasSeparatedView).ToList();
+            td.Classes = td.Views.SelectMany(ClassNames)
+                .Where(name => !string.IsNullOrEmpty(name))
+                .Distinct()
+                .Select(name => new ClassData { Name = name })
+                .ToList();
+            return td;
+        }
+
+        static IEnumerable<string> ClassNames(BaseViewData view)
+        {
+            switch (view)
+            {
+                case GreenViewData green: return green.Tags ?? Enumerable.Empty<string>();
+                case BlueViewData blue: return blue.Features?.Select(f => f.Name) ?? Enumerable.Empty<string>();
+                case RedViewData red: return red.RegionImages.Select(r => r.ClassName);
+                default: return Enumerable.Empty<string>();
+            }
+        }
 
         static void BuildRoi(ITool tool, List<SampleImageData> sampleImages, ToolData td)
         {

@@ -9,7 +9,7 @@ namespace OnevisionConverter.Services.ExportModels
     /// </summary>
     public sealed class ROIsData
     {
-        public List<(ViDi2.Size, Vector)> ROIs { get; set; } = new List<(ViDi2.Size, Vector)>();
+        public List<(ViDi2.Size Size, Vector Offset)> ROIs { get; set; } = new List<(ViDi2.Size Size, Vector Offset)>();
         public double Scale { get; set; }
         public double AspectRatio { get; set; }
         public double Angle { get; set; }

@@ -6,7 +6,7 @@ namespace OneVisionConverter.VisionBuilder.Types
     /// <summary>
     /// Represents a server used by the application, including its URL, name and login settings.
     /// </summary>
-    public class Server
+    public partial class Server
     {
         /// <summary>
         /// Json.NET uses this constructor when reading a saved server, so a stored entry with a

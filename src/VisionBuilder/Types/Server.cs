@@ -4,23 +4,9 @@ namespace OneVisionConverter.VisionBuilder.Types
     /// Connection settings for one deployment: API base URL, auth domain, client id, redirect and
     /// login URLs.
     /// </summary>
-    public class Server
+    public partial class Server
     {
-        public Server(string url, string displayName, string domain, string clientId, string redirectUri, string loginUrl)
-        {
-            Url = url;
-            DisplayName = displayName;
-            Domain = domain;
-            ClientId = clientId;
-            RedirectUri = redirectUri;
-            LoginUrl = loginUrl;
-        }
-
-        public string Url { get; }
-        public string DisplayName { get; }
-        public string Domain { get; }
-        public string ClientId { get; }
-        public string RedirectUri { get; }
-        public string LoginUrl { get; }
+        public string DisplayName => Name;
+        public string LoginUrl => Audience;
     }
 }

@@ -11,6 +11,7 @@ using System.Windows.Media.Imaging;
 using ViDi2;
 using ViDi2.Training;
 using ViDi2.UI;
+using Size = ViDi2.Size;
 
 namespace OnevisionConverter.Services.Steps.Labeling
 {
