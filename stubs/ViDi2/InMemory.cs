@@ -57,9 +57,16 @@ namespace ViDi2.Training
 
         public IEnumerable<SortedViewKey> List(string filter, string sortBy, bool ascending)
         {
-            var names = Samples.Select(s => s.Name).Where(n => n.Contains(filter ?? ""));
-            names = ascending ? names.OrderBy(n => n, StringComparer.Ordinal) : names.OrderByDescending(n => n, StringComparer.Ordinal);
-            return names.Select(n => new SortedViewKey(n, 0, -1)).ToList();
+            return SortedNames(Samples.Select(s => s.Name), filter, ascending).Select(n => new SortedViewKey(n, 0, -1)).ToList();
+        }
+
+        /// <summary>
+        /// Sample names holding the filter, in ordinal order.
+        /// </summary>
+        internal static IEnumerable<string> SortedNames(IEnumerable<string> names, string filter, bool ascending)
+        {
+            names = names.Where(n => n.Contains(filter ?? ""));
+            return ascending ? names.OrderBy(n => n, StringComparer.Ordinal) : names.OrderByDescending(n => n, StringComparer.Ordinal);
         }
 
         public Sample Find(ViewKey key) => Samples.FirstOrDefault(s => s.Name == key.SampleName);
@@ -112,9 +119,8 @@ namespace ViDi2.Training
 
         public IEnumerable<SortedViewKey> List(string filter, string sortBy, bool ascending)
         {
-            var names = _views.Keys.Where(n => n.Contains(filter ?? ""));
-            names = ascending ? names.OrderBy(n => n, StringComparer.Ordinal) : names.OrderByDescending(n => n, StringComparer.Ordinal);
-            return names.SelectMany(n => _views[n].Select((v, i) => new SortedViewKey(n, 0, i))).ToList();
+            return Training.Stream.SortedNames(_views.Keys, filter, ascending)
+                .SelectMany(n => _views[n].Select((v, i) => new SortedViewKey(n, 0, i))).ToList();
         }
 
         private Marking Find(ViewKey key)
@@ -135,7 +141,7 @@ namespace ViDi2.Training
 
         public IImage GetRegionsImage(ViewKey key, string className)
         {
-            var view = _views[key.SampleName][key.Index == -1 ? 0 : key.Index];
+            var view = _views[key.SampleName][key.Index];
             int width = (int)view.Size.Width, height = (int)view.Size.Height;
             var pixels = new byte[width * height];
             foreach (var r in view.Regions.Where(r => r.ClassName == className))
