@@ -130,7 +130,7 @@ namespace OnevisionConverter.Services
 
                 int stride = width;
                 byte[] pixels = new byte[height * stride];
-                src.CopyPixels(pixels, stride, 0);
+                src.CopyPixels(new Int32Rect(0, 0, width, height), pixels, stride, 0);
 
                 for (int i = 0; i < merged.Length; i++)
                 {

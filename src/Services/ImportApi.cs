@@ -245,6 +245,8 @@ namespace OneVisionConverter.Services
 
             HttpResponseMessage response =
                 await GetAsync(url, cancellationToken);
+            if (!response.IsSuccessStatusCode)
+                await HandleResponseAsync(response, "GetStatusStream");
 
             var stream = await response.Content.ReadAsStreamAsync();
             List<JObject> result = new List<JObject>();

@@ -27,7 +27,7 @@ namespace OnevisionConverter.VisionBuilder
             ImageInfo imageInfo = new ImageInfo()
             {
                 Channels = bmp != null && bmp.GetQuery("/grctlext/ColorResolution") != null
-                           ? (int)bmp.GetQuery("/grctlext/ColorResolution")
+                           ? System.Convert.ToInt32(bmp.GetQuery("/grctlext/ColorResolution"))
                            : 0,
                 Trigger_Count = int.MaxValue,
                 Line = bmp?.GetQuery("/xmp/Line") as string ?? "",
@@ -35,7 +35,7 @@ namespace OnevisionConverter.VisionBuilder
                 Image_Format = format,
                 CameraName = bmp?.CameraModel ?? "",
                 SerialNumber = bmp?.GetQuery("/xmp/SerialNumber") as string ?? "",
-                Timestamp = bmp?.DateTaken ?? "string",
+                Timestamp = bmp?.DateTaken ?? "",
                 ImageId = ""
             };
             // Formatting.None keeps the JSON on one line.

@@ -56,10 +56,19 @@ namespace OneVisionConverter.VisionBuilder
             };
 
             // WebView2 is initialised only after rendering, because it needs a live window handle.
+            // A failed initialisation ends the login with its exception rather than a blank window.
             hostWindow.ContentRendered += async (s, e) =>
             {
-                await webUi.EnsureCoreWebView2Async(_env);
-                webUi.CoreWebView2.Navigate(startUrl);
+                try
+                {
+                    await webUi.EnsureCoreWebView2Async(_env);
+                    webUi.CoreWebView2.Navigate(startUrl);
+                }
+                catch (Exception ex)
+                {
+                    tcs.TrySetException(ex);
+                    hostWindow.Close();
+                }
             };
 
             // Blocks in a modal loop until the window closes, so the task is already done when it

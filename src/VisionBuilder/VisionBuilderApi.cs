@@ -16,9 +16,15 @@ namespace OneVisionConverter.VisionBuilder
     public class VisionBuilderApi
     {
         /// <summary>
-        /// The long timeout is there for large uploads; one client is reused for all calls.
+        /// The long timeout is there for large uploads; one client is reused for all authenticated
+        /// calls.
         /// </summary>
         private readonly HttpClient _httpClient = new HttpClient() { Timeout = TimeSpan.FromMinutes(30) };
+        /// <summary>
+        /// Carries the unauthenticated PUTs, so the shared client's bearer header is never cleared
+        /// while another call is in flight.
+        /// </summary>
+        private readonly HttpClient _anonymousHttpClient = new HttpClient() { Timeout = TimeSpan.FromMinutes(30) };
         private IVisionBuilderHttpApi _httpApi;
 
         /// <summary>
@@ -89,9 +95,9 @@ namespace OneVisionConverter.VisionBuilder
             }
             else
             {
-                // Clears the shared header so the token is not sent to the target of an
-                // unauthenticated PUT; later calls set it again.
-                _httpClient.DefaultRequestHeaders.Authorization = null;
+                // The client without a bearer header keeps the token from the target of an
+                // unauthenticated PUT.
+                return await HttpApi.PutAsync(_anonymousHttpClient, url, content, cancellationToken);
             }
 
             return await HttpApi.PutAsync(_httpClient, url, content, cancellationToken);

@@ -205,8 +205,11 @@ namespace OneVisionConverter.VisionBuilder
                 case ByteArrayContent byteContent:
                     var bytes = byteContent.ReadAsByteArrayAsync().Result;
                     var newByteContent = new ByteArrayContent(bytes);
+                    CopyHeaders(original, newByteContent);
                     return newByteContent;
                 case StreamContent streamContent:
+                    // Buffering the content first lets every retry read the same bytes again.
+                    streamContent.LoadIntoBufferAsync().Wait();
                     // Read the original stream
                     var originalStream = streamContent.ReadAsStreamAsync().Result;
                     // A non-seekable stream can be read only once, so it is buffered before the
@@ -230,8 +233,8 @@ namespace OneVisionConverter.VisionBuilder
                     clonedStream.Position = 0;
 
                     var newStreamContent = new StreamContent(clonedStream);
-                    // Headers are copied only for stream content; the other branches rebuild
-                    // content from scratch and drop any custom headers.
+                    // Headers are copied only for stream and byte array content; the string and
+                    // form branches rebuild content from scratch and drop any custom headers.
                     CopyHeaders(original, newStreamContent);
                     return newStreamContent;
                 default:
@@ -255,6 +258,8 @@ namespace OneVisionConverter.VisionBuilder
             {
                 while (retryCount < MaxRetryCount)
                 {
+                    // A throttled response is released before it is replaced by the next one.
+                    response?.Dispose();
                     using (var request = requestFactory())
                     {
                         response = await client.SendAsync(request, cancellationToken);

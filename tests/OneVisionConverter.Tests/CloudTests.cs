@@ -9,6 +9,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using OnevisionConverter.Services;
 using OnevisionConverter.Services.ExportModels;
 using OnevisionConverter.Services.Models;
 using OnevisionConverter.Services.Steps;
@@ -206,6 +207,44 @@ namespace OneVisionConverter.Tests
 
             Assert.Equal("Project 'missing' not found.", ex.Message);
             Assert.Equal(HttpStatusCode.NotFound, ex.StatusCode);
+
+            // The event stream's error body is not read as an empty list of events.
+            ex = await Assert.ThrowsAsync<VisionBuilderApiHttpException>(() => api.GetStatusStreamAsync("missing", "tool", "execution", CancellationToken.None));
+            Assert.Equal("Project 'missing' not found.", ex.Message);
+        }
+
+        /// <summary>
+        /// Reports progress at once on the reporting thread, unlike Progress&lt;T&gt;.
+        /// </summary>
+        private class InlineProgress : IProgress<ProgressInfo>
+        {
+            private readonly Action<ProgressInfo> _report;
+            public InlineProgress(Action<ProgressInfo> report) => _report = report;
+            public void Report(ProgressInfo value) => _report(value);
+        }
+
+        [Fact]
+        public async Task Retry_AfterCancelAndClearedData_StartsAgainFromTheExport()
+        {
+            var service = new OnevisionConverterService(CloudFixture.Token) { Server = _cloud.Server };
+            var messages = new List<string>();
+            var cts = new CancellationTokenSource();
+            // Cancels while the project is created, as the window's Cancel does after clearing.
+            var progress = new InlineProgress(p =>
+            {
+                messages.Add(p.Message);
+                if (p.Message == "Creating project on server...")
+                    cts.Cancel();
+            });
+            Assert.Equal(Status.Canceled, (await service.Convert(TestWorkspace.Build(out _), progress, cts)).Status);
+            service.ClearWorkspaceData();
+            messages.Clear();
+            cts = new CancellationTokenSource();
+
+            var result = await service.Retry(cts);
+
+            Assert.Equal(Status.Canceled, result.Status);
+            Assert.Equal(new[] { "Exporting workspace...", "Creating project on server..." }, messages);
         }
 
         [Fact]

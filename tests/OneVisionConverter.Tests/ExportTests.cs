@@ -45,6 +45,21 @@ namespace OneVisionConverter.Tests
         }
 
         [Fact]
+        public void ExportTool_RedRegionImagesCarryEachKnownClass()
+        {
+            var workspace = TestWorkspace.Build(out var stream);
+            var view = new View(100, 80) { IsLabeled = true };
+            view.Regions.Add(new Region { ClassName = "dent", X = 1, Y = 1, Width = 5, Height = 5 });
+            var segment = stream.AddTool("Segment", ToolType.SegmentationUnit1);
+            segment.KnownClasses.AddRange(new[] { "scratch", "dent" });
+            segment.AddView("a.png", view);
+
+            var red = (OnevisionConverter.Services.ExportModels.RedViewData)new WorkspaceExportService(workspace).Export(segment).StreamData.Tools[0].Views[0];
+
+            Assert.Equal(new[] { "scratch", "dent" }, red.RegionImages.Select(r => r.ClassName));
+        }
+
+        [Fact]
         public void ExportTool_ManualRoiIsSplitByItsGrid()
         {
             var workspace = TestWorkspace.Build(out var stream);

@@ -44,8 +44,8 @@ namespace OnevisionConverter.Services.Models
         }
 
         /// <summary>
-        /// Resets the collected data but keeps the resume indices and the API, so a later run can
-        /// continue.
+        /// Resets the collected data and the resume indices but keeps the API, so a later run
+        /// starts again from the export.
         /// </summary>
         public void ClearData()
         {
@@ -53,6 +53,10 @@ namespace OnevisionConverter.Services.Models
             UploadedImages.Clear();
             SampleIds.Clear();
             BlobResources.Clear();
+            CurrentStepIndex = 0;
+            LastUploadIndex = 0;
+            LastToolIndex = 0;
+            LastViewIndex = 0;
         }
     }
 }

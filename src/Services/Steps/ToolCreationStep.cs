@@ -82,8 +82,7 @@ namespace OnevisionConverter.Services.Steps
         {
             var retryCount = 0;
 
-            // A stream that ends without "completed" or "error" loops again without raising
-            // retryCount, so only failures count toward the limit.
+            // A stream that ends without "completed" or "error" counts as a failed attempt too.
             while (retryCount < 100)
             {
                 string executionId;
@@ -143,7 +142,7 @@ namespace OnevisionConverter.Services.Steps
                 }
 
                 if (!hasError)
-                    continue;
+                    errorMsg = "The status stream ended before the execution finished.";
 
                 // 走到這邊代表是 error，進入 retry
                 retryCount++;

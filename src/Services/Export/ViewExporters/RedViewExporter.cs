@@ -9,7 +9,7 @@ namespace OnevisionConverter.Services.Export.ViewExporters
 {
     /// <summary>
     /// Turns one red-tool view into upload data with a good or bad label and the region images for
-    /// its known class.
+    /// its known classes.
     /// </summary>
     internal sealed class RedViewExporter
     {
@@ -45,10 +45,10 @@ namespace OnevisionConverter.Services.Export.ViewExporters
             // adds no images.
             if (view.IsLabeled && !String.IsNullOrEmpty(knownClass) && labeledRegions.Any(r => r.Width > 0 && r.Height > 0))
             {
-                // Adds one entry per known class, and every entry carries the first class name.
+                // Adds one entry per known class, each carrying its own class name.
                 regionImages.AddRange(iRedTool.KnownClasses.Select((string cls) => new RegionImageData
                 {
-                    ClassName = knownClass,
+                    ClassName = cls,
                     CategoryId = null,
                     Key = key
                 }));
