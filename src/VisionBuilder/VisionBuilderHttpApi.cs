@@ -195,10 +195,10 @@ namespace OneVisionConverter.VisionBuilder
                     var formText = formContent.ReadAsStringAsync().Result;
                     // The form body is parsed back into pairs and re-encoded; a pair without "="
                     // gets an empty value, and a value holding "=" keeps only its first part.
-                    var formError = formText.Split('&')
+                    var formPairs = formText.Split('&')
                               .Select(p => p.Split(new[] { '=' }))
                               .Select(p => new KeyValuePair<string, string>(WebUtility.UrlDecode(p[0]), p.Length > 1 ? WebUtility.UrlDecode(p[1]) : ""));
-                    var newFormContent = new FormUrlEncodedContent(formError);
+                    var newFormContent = new FormUrlEncodedContent(formPairs);
                     return newFormContent;
                 // StringContent and FormUrlEncodedContent derive from ByteArrayContent, so they
                 // must be matched above this case to keep their content type.

@@ -18,7 +18,7 @@ namespace OnevisionConverter.Services.ExportModels
         public int ViewCount { get; }
         public string SampleId { get; set; }
         public string ViewId { get; set; }
-        public string CatgegoryId { get; set; }
+        public string CategoryId { get; set; }
         public int Width { get; }
         public int Height { get; }
         public double[] PoseMatrix { get; }

@@ -10,15 +10,15 @@ namespace OnevisionConverter.Services.ExportModels
     public sealed class RedViewData : BaseViewData
     {
         public string LabelTag { get; }
-        public string Knownclass { get; }
+        public string KnownClass { get; }
 
         public List<RegionImageData> RegionImages { get; }
-        public RedViewData(ViewKey viewKey, string labelTag, List<RegionImageData> regionImages, string knownclass, bool hasSeparatedView, int viewCount)
+        public RedViewData(ViewKey viewKey, string labelTag, List<RegionImageData> regionImages, string knownClass, bool hasSeparatedView, int viewCount)
             : base(viewKey, hasSeparatedView, viewCount)
         {
             LabelTag = labelTag;
             RegionImages = regionImages;
-            Knownclass = knownclass;
+            KnownClass = knownClass;
         }
     }
 }

@@ -37,8 +37,8 @@ namespace OnevisionConverter.Services.Export.ViewExporters
             // gives "bad".
             string labelTag = labeledRegions == null ? "" : labeledRegions.Count > 0 ? "bad" : "good";
             int viewCount = viewKeyMarking.Views.Count;
-            ViDi2.Training.IRedTool iRedTool = tool as ViDi2.Training.IRedTool;
-            knownClass = iRedTool.KnownClasses?.FirstOrDefault();
+            ViDi2.Training.IRedTool redTool = tool as ViDi2.Training.IRedTool;
+            knownClass = redTool.KnownClasses?.FirstOrDefault();
             List<RegionImageData> regionImages = new List<RegionImageData>();
 
             // Only regions with positive width and height count. For example, a single 0x5 region
@@ -46,7 +46,7 @@ namespace OnevisionConverter.Services.Export.ViewExporters
             if (view.IsLabeled && !String.IsNullOrEmpty(knownClass) && labeledRegions.Any(r => r.Width > 0 && r.Height > 0))
             {
                 // Adds one entry per known class, each carrying its own class name.
-                regionImages.AddRange(iRedTool.KnownClasses.Select((string cls) => new RegionImageData
+                regionImages.AddRange(redTool.KnownClasses.Select((string cls) => new RegionImageData
                 {
                     ClassName = cls,
                     CategoryId = null,

@@ -42,10 +42,10 @@ namespace OnevisionConverter.Services.Steps.Labeling
 
                 // Matched by exact category name. When no category matches, the id is null and is
                 // still sent to the label call.
-                v.CatgegoryId = categories
+                v.CategoryId = categories
                     .FirstOrDefault(x => (string)x["name"] == labelTag)?["category_id"]?.ToString();
                 await context.Api.CreateLabelsByCategoryIdAsync(
-                    context.ProjectId, nodeId, datasetId, v.ViewId, v.CatgegoryId, token);
+                    context.ProjectId, nodeId, datasetId, v.ViewId, v.CategoryId, token);
 
                 // Saved after each labelled view so that a resume skips work already done.
                 context.LastViewIndex = viewIndex + 1;

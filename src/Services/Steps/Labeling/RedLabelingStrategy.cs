@@ -125,10 +125,10 @@ namespace OnevisionConverter.Services.Steps.Labeling
 
                 if (v.LabelTag.Equals("good", StringComparison.OrdinalIgnoreCase))
                 {
-                    v.CatgegoryId = backgroundCategoryId;
-                    if (v.CatgegoryId != null)
+                    v.CategoryId = backgroundCategoryId;
+                    if (v.CategoryId != null)
                     {
-                        await context.Api.CreateLabelsByCategoryIdAsync(context.ProjectId, nodeId, datasetId, v.ViewId, v.CatgegoryId, token);
+                        await context.Api.CreateLabelsByCategoryIdAsync(context.ProjectId, nodeId, datasetId, v.ViewId, v.CategoryId, token);
                     }
                     // Good views get a whole-image background label and no uploaded region image.
                     continue;
@@ -262,14 +262,14 @@ namespace OnevisionConverter.Services.Steps.Labeling
                 token.ThrowIfCancellationRequested();
                 // Tags other than good or bad leave any CategoryId already on the view in place.
                 if (!string.IsNullOrEmpty(v.LabelTag) && v.LabelTag.Equals("good", StringComparison.OrdinalIgnoreCase))
-                    v.CatgegoryId = goodCategoryId;
+                    v.CategoryId = goodCategoryId;
                 else if (!string.IsNullOrEmpty(v.LabelTag) && v.LabelTag.Equals("bad", StringComparison.OrdinalIgnoreCase))
-                    v.CatgegoryId = badCategoryId;
+                    v.CategoryId = badCategoryId;
 
 
-                if (v.CatgegoryId != null)
+                if (v.CategoryId != null)
                 {
-                    await context.Api.CreateLabelsByCategoryIdAsync(context.ProjectId, nodeId, datasetId, v.ViewId, v.CatgegoryId, token);
+                    await context.Api.CreateLabelsByCategoryIdAsync(context.ProjectId, nodeId, datasetId, v.ViewId, v.CategoryId, token);
                 }
                 // Advanced after each view, also when no label was created, so a resume never
                 // repeats a view.
