@@ -1,7 +1,5 @@
 using OneVisionConverter.VisionBuilder.Types;
 
-using VC = OneVisionConverter.VisionBuilder.Types;
-
 namespace OneVisionConverter
 {
     /// <summary>
@@ -10,9 +8,9 @@ namespace OneVisionConverter
     /// </summary>
     static class VisionBuilderConfig
     {
-        public static readonly VC.Server ProductionUSServer = new VC.Server("https://us.portal.example/production/eus-0", "us.portal.example", "login.us.portal.example", "<US_CLIENT_ID>", "https://us.portal.example", "https://us.portal.example");
-        public static readonly VC.Server ProductionEUServer = new VC.Server("https://eu.portal.example/production/gwc-0", "eu.portal.example", "login.eu.portal.example", "<EU_CLIENT_ID>", "https://eu.portal.example", "https://eu.portal.example");
-        public static readonly VC.Server ProductionAsiaServer = new VC.Server("https://ap.portal.example/production/kc-0", "ap.portal.example", "login.ap.portal.example", "<AP_CLIENT_ID>", "https://ap.portal.example", "https://ap.portal.example");
+        public static readonly Server ProductionUSServer = new Server("https://us.portal.example/production/eus-0", "us.portal.example", "login.us.portal.example", "<US_CLIENT_ID>", "https://us.portal.example", "https://us.portal.example");
+        public static readonly Server ProductionEUServer = new Server("https://eu.portal.example/production/gwc-0", "eu.portal.example", "login.eu.portal.example", "<EU_CLIENT_ID>", "https://eu.portal.example", "https://eu.portal.example");
+        public static readonly Server ProductionAsiaServer = new Server("https://ap.portal.example/production/kc-0", "ap.portal.example", "login.ap.portal.example", "<AP_CLIENT_ID>", "https://ap.portal.example", "https://ap.portal.example");
         public static readonly Server StagingServer = new Server("https://staging.nonprod.example/staging/eus-0", "Staging", "staging-auth.example", "<STAGING_CLIENT_ID>", "https://staging.nonprod.example", "https://staging.nonprod.example");
         /// <summary>
         /// Stable and master share a domain and client, and differ in URL path and redirect.

@@ -86,8 +86,7 @@ namespace OneVisionConverter.Services
             HttpResponseMessage response =
                 await DeleteAsync(url, cancellationToken);
 
-            string responseString =
-                await HandleResponseAsync(response, "DeleteProject");
+            await HandleResponseAsync(response, "DeleteProject");
 
             // Always true. A failed delete throws from HandleResponseAsync instead of returning
             // false.
@@ -397,8 +396,7 @@ namespace OneVisionConverter.Services
             HttpResponseMessage response =
                 await PutAsync(blobUrl, streamContent, cancellationToken, false);
 
-            string responseString =
-                await HandleResponseAsync(response, "UploadImage");
+            await HandleResponseAsync(response, "UploadImage");
         }
 
         private async Task<string> RegisterImageAsync(string projectId, string imageName,
@@ -452,9 +450,7 @@ namespace OneVisionConverter.Services
                                                    CancellationToken cancellationToken)
         {
             await UploadImageAsync(bitmapStream, blobResource.UploadUrl, cancellationToken);
-            var imageId = await RegisterImageAsync(projectId, imageName, blobResource.BlobUrl, imageMetadata, cancellationToken);
-
-            return imageId;
+            return await RegisterImageAsync(projectId, imageName, blobResource.BlobUrl, imageMetadata, cancellationToken);
         }
 
         /// <summary>
@@ -467,8 +463,7 @@ namespace OneVisionConverter.Services
             HttpResponseMessage response =
                             await PutAsync(url, GetJsonContent(payload), cancellationToken, true);
 
-            string responseString =
-                await HandleResponseAsync(response, actionDescription);
+            await HandleResponseAsync(response, actionDescription);
 
         }
 
@@ -665,8 +660,7 @@ namespace OneVisionConverter.Services
             HttpResponseMessage response =
                 await PutAsync(url, GetJsonContent(payload), cancellationToken, true);
 
-            string responseString =
-                await HandleResponseAsync(response, "Creating Labels for View");
+            await HandleResponseAsync(response, "Creating Labels for View");
 
         }
 
@@ -772,7 +766,7 @@ namespace OneVisionConverter.Services
                 .SubscriptionSummary()
                 .Build();
             HttpResponseMessage response = await GetAsync(url, cancellationToken);
-            string responseString = await HandleResponseAsync(response, "GetCategories");
+            string responseString = await HandleResponseAsync(response, "GetSubscriptionSummary");
             JObject json = JObject.Parse(responseString);
             JToken limitsToken = json["limits"];
             JArray limitsArray = limitsToken as JArray;

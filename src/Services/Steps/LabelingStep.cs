@@ -90,8 +90,7 @@ namespace OnevisionConverter.Services.Steps
                     // 4 tools, tool 1 covers 62.5 to 75.
                     double toolBase = baseLabeling + ((nextLabeling - baseLabeling) * ((double)toolIndex / totalTools));
                     double toolNext = baseLabeling + ((nextLabeling - baseLabeling) * ((double)(toolIndex + 1) / totalTools));
-                    ILabelingStrategy strategy = null;
-                    strategy = LabelingStrategyFactory.Create(tool.ToolType);
+                    ILabelingStrategy strategy = LabelingStrategyFactory.Create(tool.ToolType);
                     context.LastViewIndex = await strategy.ExecuteAsync(
                         context,
                         tool,

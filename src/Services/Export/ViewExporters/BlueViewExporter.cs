@@ -6,8 +6,6 @@ namespace OnevisionConverter.Services.Export.ViewExporters
 {
     internal sealed class BlueViewExporter
     {
-        public BlueViewExporter() { }
-
         public BlueViewData Export(ITool tool, ViewKey key, bool hasSeparatedView)
         {
             var toolDatabase = tool.Database;

@@ -15,7 +15,6 @@ namespace OnevisionConverter.Services.Export.ViewExporters
     {
         public RedViewData Export(ITool tool, ViewKey key, bool hasSeparatedView)
         {
-            string knownClass;
             // The tool must be a red tool; any other database type makes this null and the next
             // call throws.
             var redDatabase = tool.Database as IRedDatabase;
@@ -38,7 +37,7 @@ namespace OnevisionConverter.Services.Export.ViewExporters
             string labelTag = labeledRegions == null ? "" : labeledRegions.Count > 0 ? "bad" : "good";
             int viewCount = viewKeyMarking.Views.Count;
             ViDi2.Training.IRedTool redTool = tool as ViDi2.Training.IRedTool;
-            knownClass = redTool.KnownClasses?.FirstOrDefault();
+            string knownClass = redTool.KnownClasses?.FirstOrDefault();
             List<RegionImageData> regionImages = new List<RegionImageData>();
 
             // Only regions with positive width and height count. For example, a single 0x5 region
@@ -46,7 +45,7 @@ namespace OnevisionConverter.Services.Export.ViewExporters
             if (view.IsLabeled && !String.IsNullOrEmpty(knownClass) && labeledRegions.Any(r => r.Width > 0 && r.Height > 0))
             {
                 // Adds one entry per known class, each carrying its own class name.
-                regionImages.AddRange(redTool.KnownClasses.Select((string cls) => new RegionImageData
+                regionImages.AddRange(redTool.KnownClasses.Select(cls => new RegionImageData
                 {
                     ClassName = cls,
                     CategoryId = null,

@@ -214,7 +214,7 @@ namespace OnevisionConverter.Services.Steps.Labeling
             int current = processedRegionsBefore + blobIndex;
             // Maps the region count onto the step's progress range. Example: base 20, next 60, 3
             // of 6 done gives 20 + 40 * 0.5 = 40.
-            double progress = baseProgress + (nextProgress - baseProgress) * ((double)current / (double)totalRegions);
+            double progress = baseProgress + (nextProgress - baseProgress) * ((double)current / totalRegions);
             context.Progress?.Report(new ProgressInfo
             {
                 Progress = (int)progress,
