@@ -73,7 +73,7 @@ namespace OneVisionConverter.ViewModels
         private object _currentViewModel;
         private readonly OnevisionConverterService _service;
 
-        // ✅ Holds the currently active workspace
+        // Holds the currently active workspace
         public IWorkspace Workspace { get; set; }
         public ITool SelectedTool { get; set; }
         public Action CloseWindow { get; set; }
@@ -103,7 +103,7 @@ namespace OneVisionConverter.ViewModels
 
         public void ShowOptionView()
         {
-            CurrentViewModel = new OptionViewModel(this, _service); // ✅ Pass service
+            CurrentViewModel = new OptionViewModel(this, _service);
         }
 
         public void ShowUploadView(bool uploadCurrentTool = false)

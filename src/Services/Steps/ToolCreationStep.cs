@@ -99,7 +99,7 @@ namespace OnevisionConverter.Services.Steps
                     context.Progress?.Report(new ProgressInfo
                     {
                         Progress = context.Percent(4),
-                        Message = $"Retry applying ROI, {retryCount}/{100}: {ex.Message}"
+                        Message = $"Retry applying ROI, {retryCount}/100: {ex.Message}"
                     });
                     // Passing the token lets cancellation end the wait at once with
                     // OperationCanceledException.
@@ -149,7 +149,7 @@ namespace OnevisionConverter.Services.Steps
                 context.Progress?.Report(new ProgressInfo
                 {
                     Progress = context.Percent(4),
-                    Message = $"Retry applying ROI, {retryCount}/{100}: {errorMsg}"
+                    Message = $"Retry applying ROI, {retryCount}/100: {errorMsg}"
                 });
                 await Task.Delay(15000, token);
             }
